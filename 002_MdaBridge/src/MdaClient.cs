@@ -22,6 +22,8 @@ namespace MdaBridge
             m_client.RegisterResponder(OnResponse);
             m_client.RegisterNotifier(OnNotify);
             m_client.ServerStateChanged += Client_ServerStateChanged;
+            m_client.ServerFaulted += MdaClientOnServerFaulted;
+            m_client.ErrorOccurred += MdaClientOnErrorOccurred;
         }
 
         private void Client_ServerStateChanged(object sender, ServiceState e)
