@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -29,7 +31,10 @@ namespace Tests
             Assert.Equal(new[] { first, second }, new[] { (string)map[0]["executable"], (string)map[1]["executable"] });
             foreach (JToken entry in map)
             {
-                Assert.True(new FileInfo((string)entry["icon"]).Length > 0);
+                // An icon file: its header, then one image whose length and offset end its entry.
+                byte[] icon = File.ReadAllBytes((string)entry["icon"]);
+                Assert.Equal(new byte[] { 0, 0, 1, 0, 1, 0 }, icon.Take(6));
+                Assert.Equal(icon.Length, BitConverter.ToInt32(icon, 18) + BitConverter.ToInt32(icon, 14));
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
 using Newtonsoft.Json;
@@ -34,7 +35,19 @@ namespace IconExtracter {
               // Programs sharing a base file name map to the same path, so the later icon
               // overwrites the earlier one and both entries point to it.
               var outputIcon = Path.Combine(inputData.output, Path.GetFileNameWithoutExtension(i) + ".ico");
-              bitmap.Save(outputIcon);
+              // An icon file holding the bitmap as one 32-bit PNG image: the 6-byte header, then
+              // one 16-byte entry that ends with the image's length and its offset of 22.
+              using (var png = new MemoryStream())
+              using (var writer = new BinaryWriter(File.Create(outputIcon))) {
+                bitmap.Save(png, ImageFormat.Png);
+                writer.Write(new byte[] { 0, 0, 1, 0, 1, 0, (byte)bitmap.Width, (byte)bitmap.Height, 0, 0, 1, 0, 32, 0 });
+                writer.Write((int)png.Length);
+                writer.Write(22);
+                writer.Write(png.ToArray());
+              }
+
+              bitmap.Dispose();
+              icon.Dispose();
 
               assocIcons.Add(new {
                 executable = i,
